@@ -1,0 +1,12 @@
+namespace Dalrazo.Jsons.Modelos
+{
+    public enum TipoDeOperacion
+    {
+        Add,
+        Remove,
+        Replace,
+        Move,
+        Copy,
+        Test
+    }
+}
