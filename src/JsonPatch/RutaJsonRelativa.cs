@@ -57,7 +57,7 @@ namespace Dalrazo.Jsons.Modelos
             if (v_longitudComocero == 0)
                 throw new ArgumentException("Una ruta relativa debe empezar por un número entero positivo");
             if (v_longitudComocero == v_datos.Length)
-                return new RutaJsonRelativa(v_numero, new RutaJson());
+                return new RutaJsonRelativa(v_numero, RutaJson.Vacia);
             var v_ruta = new RutaJson(v_datos[v_longitudComocero..].ToString());
             return new RutaJsonRelativa(v_numero, v_ruta);
         }

@@ -14,6 +14,7 @@ namespace Dalrazo.Jsons.Tests
         public class Animal { public string Nombre { get; set; } }
         public class Perro : Animal { }
         public class Gato : Animal { }
+        public class Otro : Animal { }
         public class Cuenta { public string Usuario { get; set; } public Secreto Clave { get; set; } }
 
         private static JsonSerializerOptions Opciones<TDiscriminador>(IDictionary<TDiscriminador, Type> p_tiposPorValor, Type p_tipoPredeterminado = null)
@@ -56,6 +57,21 @@ namespace Dalrazo.Jsons.Tests
         {
             Assert.IsType<Gato>(JsonSerializer.Deserialize<Animal>("{\"tipo\":2}", Opciones(new Dictionary<int, Type> { [2] = typeof(Gato) })));
             Assert.IsType<Perro>(JsonSerializer.Deserialize<Animal>("{\"tipo\":true}", Opciones(new Dictionary<bool, Type> { [true] = typeof(Perro) })));
+        }
+
+        [Fact]
+        public void DosDiscriminadoresEligenPorLosParesPresentes()
+        {
+            var v_opciones = new JsonSerializerOptions { Converters = { ConversorPorDiscriminador<Animal>.ParaDiscriminadores("tipo", "raza", new Dictionary<(string, string)[], Type> {
+                [new[] { ("tipo", "perro"), ("raza", "x") }] = typeof(Perro),
+                [new[] { ("tipo", "gato") }] = typeof(Gato)
+            }, typeof(Otro)) } };
+
+            Assert.IsType<Perro>(JsonSerializer.Deserialize<Animal>("{\"tipo\":\"perro\",\"raza\":\"x\"}", v_opciones));
+            Assert.IsType<Gato>(JsonSerializer.Deserialize<Animal>("{\"tipo\":\"gato\"}", v_opciones));
+            Assert.IsType<Otro>(JsonSerializer.Deserialize<Animal>("{\"tipo\":\"perro\"}", v_opciones));
+            v_opciones = new JsonSerializerOptions { Converters = { ConversorPorDiscriminador<Animal>.ParaDiscriminadores("tipo", "raza", new Dictionary<(string, string)[], Type>()) } };
+            Assert.Throws<NotSupportedException>(() => JsonSerializer.Deserialize<Animal>("{\"tipo\":\"perro\"}", v_opciones));
         }
 
         [Fact]

@@ -42,6 +42,7 @@ namespace Dalrazo.Jsons.Tests
             Assert.Equal("a", v_relativa.EvaluaClave());
             Assert.Equal(new RutaJson("/x/y"), new RutaJson("/x/y/z").Relativa(1).Evalua());
             Assert.Equal(0, RutaJsonRelativa.Crea(1, "/x/0/y").EvaluaClave());
+            Assert.Equal(new RutaJson("/x"), RutaJsonRelativa.Crea("0").Evalua("/x"));
             Assert.Throws<ArgumentException>(() => RutaJsonRelativa.Crea("a/b"));
         }
     }

@@ -213,7 +213,7 @@ namespace Dalrazo.Jsons.Conversores
                 return (v_discrPropiedad, v_discrVal);
             }).ToArray();
 
-            if (this.tiposPorValor.TryGetValue(v_discrValores, out Type v_type))
+            if (this.tiposPorValor.FirstOrDefault((p_par) => p_par.Key.SequenceEqual(v_discrValores)).Value is Type v_type)
             {
                 // Utiliza el convertidor genérico, cuando usas Deserialize indicando Read para evitar recursión infinita
                 return (T)JsonSerializer.Deserialize(ref reader, v_type, options);
