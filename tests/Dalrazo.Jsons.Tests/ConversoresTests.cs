@@ -99,5 +99,19 @@ namespace Dalrazo.Jsons.Tests
             Assert.Equal("x", resultado.d);
             Assert.False(resultado.e.f);
         }
+
+        [Fact]
+        public void DynamicEscribeEnumeradosDiccionariosListasObjetosYSecretos()
+        {
+            var v_opciones = new JsonSerializerOptions { Converters = { new ConversorDynamic(), new ConversorSecreto() } };
+            var v_valor = new {
+                Dia = DayOfWeek.Monday,
+                Mapa = new Dictionary<string, object> { ["k"] = 1 },
+                Lista = new List<int> { 1, 2 },
+                Cuenta = new Cuenta { Usuario = "ana", Clave = (Secreto)"1234" }
+            };
+
+            Assert.Equal("{\"Dia\":1,\"Mapa\":{\"k\":1},\"Lista\":[1,2],\"Cuenta\":{\"Usuario\":\"ana\",\"Clave\":\"**********\"}}", JsonSerializer.Serialize<object>(v_valor, v_opciones));
+        }
     }
 }

@@ -92,7 +92,7 @@ namespace Dalrazo.Jsons.Conversores {
                 return;
             }
             else if (p_valor is Enum valorEnum) {
-                ((JsonConverter<Enum>)p_opciones.GetConverter(typeof(Enum))).Write(p_escritor,valorEnum,p_opciones);
+                JsonSerializer.Serialize(p_escritor,valorEnum,valorEnum.GetType(),p_opciones);
                 return;
             } else if (p_valor is bool valorBool) {
                 ((JsonConverter<bool>)p_opciones.GetConverter(typeof(bool))).Write(p_escritor,valorBool,p_opciones);
@@ -139,7 +139,7 @@ namespace Dalrazo.Jsons.Conversores {
             } else if (p_valor is DateTime valorFecha) {
                 ((JsonConverter<DateTime>)p_opciones.GetConverter(typeof(DateTime))).Write(p_escritor,valorFecha,p_opciones);
                 return;
-            } else if (p_valor is IEnumerable<dynamic> listaValores) {
+            } else if (p_valor is System.Collections.IEnumerable listaValores && !(p_valor is ExpandoObject)) {
                 var tipoValor = listaValores.GetType();
                 if (tipoValor.IsGenericType && tipoValor.GetGenericTypeDefinition() == typeof(Dictionary<,>)) {
                     p_escritor.WriteStartObject();
