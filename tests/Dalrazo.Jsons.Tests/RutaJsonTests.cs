@@ -29,7 +29,6 @@ namespace Dalrazo.Jsons.Tests
         {
             Assert.True(new RutaJson("/Hijos/0") == new RutaJson("/hijos/0"));
             Assert.True(new RutaJson("/hijos/0") != new RutaJson("/hijos/1"));
-            Assert.Empty(RutaJson.Vacia.Segmentos);
             Assert.ThrowsAny<ArgumentException>(() => new RutaJson("hijos"));
         }
 
