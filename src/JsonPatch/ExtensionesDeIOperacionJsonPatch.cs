@@ -27,13 +27,13 @@ namespace Dalrazo.Jsons.Modelos
                     case TipoDeOperacion.Move:
                         var v_rutaOrigen = new RutaJson(v_operacion.From);
                         var v_valorParaMover = v_rutaOrigen.DameValor(resultado);
-                        resultado = (TModelo)RutaJson.CreaValor(resultado, v_operacion.Path, v_valorParaMover);
                         resultado = (TModelo)v_rutaOrigen.EliminaValor(resultado);
+                        resultado = (TModelo)RutaJson.InsertaValor(resultado, v_operacion.Path, v_valorParaMover);
                         break;
 
                     case TipoDeOperacion.Copy:
                         var v_valorParaCopiar = RutaJson.DameValor(resultado, v_operacion.From);
-                        resultado = (TModelo)RutaJson.CreaValor(resultado, v_operacion.Path, v_valorParaCopiar);
+                        resultado = (TModelo)RutaJson.InsertaValor(resultado, v_operacion.Path, v_valorParaCopiar);
                         break;
                     default:
                         throw new NotSupportedException();

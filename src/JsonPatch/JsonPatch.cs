@@ -60,7 +60,7 @@ namespace Dalrazo.Jsons.Modelos
 
         internal static IEnumerable<JsonPatchOperacion> ExtraeOperacionSobre(JsonPatchOperacion p_operacion, string p_miembro)
         {
-            if (p_operacion.Path == p_miembro)
+            if (p_operacion.Path == p_miembro && p_operacion.Value != null)
             {
                 var v_tipo = p_operacion.Value.GetType();
                 var v_propiedades = v_tipo.GetProperties();

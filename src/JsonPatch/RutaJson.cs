@@ -102,7 +102,7 @@ namespace Dalrazo.Jsons.Modelos
                 return p_nuevoValor;
         }
 
-        public object EliminaValor(object p_modelo) => ActualizaValor(p_modelo, null, DameActualizador);
+        public object EliminaValor(object p_modelo) => ActualizaValor(p_modelo, (object)null, DameActualizadorParaElUltimo(Segmentos.Length, DameActualizadorQueElimineValor));
 
         public object CreaValor(object p_modelo, object p_nuevoValor) => ActualizaValor(p_modelo, p_nuevoValor, DameActualizador);
 
@@ -114,7 +114,11 @@ namespace Dalrazo.Jsons.Modelos
 
         public static object CreaValor(object p_modelo, string p_ruta, object p_valor) => new RutaJson(p_ruta).CreaValor(p_modelo, p_valor);
 
-        public static object InsertaValor(object p_modelo, string p_ruta, object p_valor) => new RutaJson(p_ruta).ActualizaValor(p_modelo, p_valor, DameActualizadorQueInserteValor);
+        public static object InsertaValor(object p_modelo, string p_ruta, object p_valor)
+        {
+            var v_ruta = new RutaJson(p_ruta);
+            return v_ruta.ActualizaValor(p_modelo, p_valor, DameActualizadorParaElUltimo(v_ruta.Segmentos.Length, DameActualizadorQueInserteValor));
+        }
 
         public bool Equals(RutaJson p_otra) => String.Equals(ruta, p_otra.ruta, StringComparison.OrdinalIgnoreCase);
 
@@ -189,7 +193,7 @@ namespace Dalrazo.Jsons.Modelos
             {
                 var v_noActualizado = v_array[p_indice];
                 return (
-                    p_valor => p_enlace(ClonaYActualiza(v_array, v_tipo, p_indice, p_valor)),
+                    p_valor => p_enlace(ClonaEInserta(v_array, v_tipo, p_indice, p_valor)),
                     v_noActualizado
                 );
             }
@@ -198,6 +202,32 @@ namespace Dalrazo.Jsons.Modelos
                 p_valor => p_enlace(ClonaEInserta(v_array, v_tipo, p_indice, p_valor)),
                 null
             );
+        }
+
+        private static Func<object, object, Func<object, object>, (Func<object, object>, object)> DameActualizadorParaElUltimo(
+            int p_segmentos,
+            Func<object, object, Func<object, object>, (Func<object, object>, object)> p_actualizadorDelUltimo)
+        {
+            var v_segmento = 0;
+            return (p_objeto, p_segmento, p_enlace) => (++v_segmento < p_segmentos) ? DameActualizador(p_objeto, p_segmento, p_enlace) : p_actualizadorDelUltimo(p_objeto, p_segmento, p_enlace);
+        }
+
+        private static (Func<object, object>, object) DameActualizadorQueElimineValor(object p_objeto, object p_segmento, Func<object, object> p_enlace)
+        {
+            if (p_segmento is int v_indice && p_objeto is object[] v_array)
+                return (p_valor => p_enlace(ClonaYElimina(v_array, p_objeto.GetType(), v_indice)), v_array[v_indice]);
+            else
+                return DameActualizador(p_objeto, p_segmento, p_enlace);
+        }
+
+        private static Array ClonaYElimina(Array p_array, Type p_tipo, int p_indice)
+        {
+            var v_tipo = p_tipo.GetElementType();
+            var v_tam = p_array.Length;
+            var resultado = Array.CreateInstance(v_tipo, v_tam - 1);
+            Array.Copy(p_array, resultado, p_indice);
+            Array.Copy(p_array, p_indice + 1, resultado, p_indice, (v_tam - p_indice - 1));
+            return resultado;
         }
 
         private static object ClonaEInserta(Array p_array, Type p_tipo, int p_indice, object p_valor)

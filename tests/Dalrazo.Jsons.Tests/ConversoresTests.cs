@@ -16,6 +16,7 @@ namespace Dalrazo.Jsons.Tests
         public class Gato : Animal { }
         public class Otro : Animal { }
         public class Cuenta { public string Usuario { get; set; } public Secreto Clave { get; set; } }
+        public class Punto { public static readonly Punto Origen = new Punto(); public int X { get; set; } }
 
         private static JsonSerializerOptions Opciones<TDiscriminador>(IDictionary<TDiscriminador, Type> p_tiposPorValor, Type p_tipoPredeterminado = null)
             => new JsonSerializerOptions { Converters = { ConversorPorDiscriminador<Animal>.ParaDiscriminador("tipo", p_tiposPorValor, p_tipoPredeterminado) } };
@@ -108,10 +109,13 @@ namespace Dalrazo.Jsons.Tests
                 Dia = DayOfWeek.Monday,
                 Mapa = new Dictionary<string, object> { ["k"] = 1 },
                 Lista = new List<int> { 1, 2 },
-                Cuenta = new Cuenta { Usuario = "ana", Clave = (Secreto)"1234" }
+                Cuenta = new Cuenta { Usuario = "ana", Clave = (Secreto)"1234" },
+                Ordenado = new SortedDictionary<string, int> { ["k"] = 2 },
+                Par = new KeyValuePair<string, int>("k", 3),
+                Punto = new Punto { X = 4 }
             };
 
-            Assert.Equal("{\"Dia\":1,\"Mapa\":{\"k\":1},\"Lista\":[1,2],\"Cuenta\":{\"Usuario\":\"ana\",\"Clave\":\"**********\"}}", JsonSerializer.Serialize<object>(v_valor, v_opciones));
+            Assert.Equal("{\"Dia\":1,\"Mapa\":{\"k\":1},\"Lista\":[1,2],\"Cuenta\":{\"Usuario\":\"ana\",\"Clave\":\"**********\"},\"Ordenado\":{\"k\":2},\"Par\":{\"Key\":\"k\",\"Value\":3},\"Punto\":{\"X\":4}}", JsonSerializer.Serialize<object>(v_valor, v_opciones));
         }
     }
 }

@@ -37,7 +37,8 @@ namespace Dalrazo.Jsons.Tests
                 JsonPatchOperacion.Add("/etiquetas/2", "c"),
                 JsonPatchOperacion.Copy("/etiquetas/0", "/etiquetas/1"),
                 JsonPatchOperacion.Move("/direccion/calle", "/etiquetas/0"),
-                JsonPatchOperacion.Remove("/edad")
+                JsonPatchOperacion.Remove("/edad"),
+                JsonPatchOperacion.Remove("/etiquetas/2")
             };
 
             var resultado = v_operaciones.Aplica(v_original);
@@ -46,7 +47,7 @@ namespace Dalrazo.Jsons.Tests
             Assert.Equal(0, resultado.Edad);
             Assert.Equal(7, resultado.Direccion.Numero);
             Assert.Null(resultado.Direccion.Calle);
-            Assert.Equal(new[] { "Mayor", "a", "c" }, resultado.Etiquetas);
+            Assert.Equal(new[] { "Mayor", "a", "b", "c" }, resultado.Etiquetas);
             Assert.Equal("Ana", v_original.Nombre);
             Assert.Equal("Mayor", v_original.Direccion.Calle);
             Assert.Equal(new[] { "a", "b" }, v_original.Etiquetas);
@@ -74,6 +75,7 @@ namespace Dalrazo.Jsons.Tests
                 ("/direccion/Numero", "Numero", true, 2, 1),
                 ("/direccion/Calle", "Calle", true, null, "Mayor")
             }, resultado);
+            Assert.Empty(new[] { JsonPatchOperacion.Remove("/direccion") }.ExtraeObjeto("/direccion"));
         }
     }
 }

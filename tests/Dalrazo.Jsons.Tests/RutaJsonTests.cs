@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Dalrazo.Jsons.Modelos;
 using Xunit;
 
@@ -19,7 +20,8 @@ namespace Dalrazo.Jsons.Tests
             Assert.Equal("dos", RutaJson.DameValor(v_arbol, "/hijos/1/nombre"));
             Assert.Equal("otro", ((Nodo)RutaJson.ActualizaValor(v_arbol, "/hijos/0/nombre", "otro")).Hijos[0].Nombre);
             Assert.Null(((Nodo)RutaJson.EliminaValor(v_arbol, "/nombre")).Nombre);
-            Assert.Equal("tres", ((Nodo)RutaJson.InsertaValor(v_arbol, "/hijos/2", new Nodo { Nombre = "tres" })).Hijos[2].Nombre);
+            Assert.Equal(new[] { "uno", "tres", "dos" }, ((Nodo)RutaJson.InsertaValor(v_arbol, "/hijos/1", new Nodo { Nombre = "tres" })).Hijos.Select(p_hijo => p_hijo.Nombre));
+            Assert.Equal("dos", ((Nodo)RutaJson.EliminaValor(v_arbol, "/hijos/0")).Hijos.Single().Nombre);
             Assert.Equal("uno", v_arbol.Hijos[0].Nombre);
             Assert.Throws<InvalidOperationException>(() => RutaJson.DameValor(v_arbol, "/noExiste"));
         }

@@ -87,7 +87,7 @@ namespace Dalrazo.Jsons.Conversores {
         }
         
         public override void Write(Utf8JsonWriter p_escritor,dynamic p_valor,JsonSerializerOptions p_opciones) {   
-            if (p_valor == null) {
+            if ((object)p_valor == null) {
                 p_escritor.WriteNullValue();
                 return;
             }
@@ -140,8 +140,7 @@ namespace Dalrazo.Jsons.Conversores {
                 ((JsonConverter<DateTime>)p_opciones.GetConverter(typeof(DateTime))).Write(p_escritor,valorFecha,p_opciones);
                 return;
             } else if (p_valor is System.Collections.IEnumerable listaValores && !(p_valor is ExpandoObject)) {
-                var tipoValor = listaValores.GetType();
-                if (tipoValor.IsGenericType && tipoValor.GetGenericTypeDefinition() == typeof(Dictionary<,>)) {
+                if (listaValores is System.Collections.IDictionary) {
                     p_escritor.WriteStartObject();
                     foreach(dynamic item in listaValores) {
                         if (item.Key.GetType() != typeof(string)) throw new JsonException();
@@ -169,10 +168,10 @@ namespace Dalrazo.Jsons.Conversores {
                 p_escritor.WriteStartObject();
                 var tipo = ((object)p_valor).GetType();
                 var miembros = 
-                    tipo.GetProperties().Select(p => new {
+                    tipo.GetProperties(BindingFlags.Instance | BindingFlags.Public).Select(p => new {
                         Nombre = p.Name,
                         Valor = p.GetValue(p_valor)
-                    }).Concat(tipo.GetFields().Select(p => new {
+                    }).Concat(tipo.GetFields(BindingFlags.Instance | BindingFlags.Public).Select(p => new {
                         Nombre = p.Name,
                         Valor = p.GetValue(p_valor)
                     }));
