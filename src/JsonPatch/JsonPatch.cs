@@ -76,11 +76,11 @@ namespace Dalrazo.Jsons.Modelos
 
         internal static IEnumerable<(string, string, bool, object, object)> ExtraeMiembro(string p_miembroBuscado, string p_miembro, JsonPatchOperacion[] p_operaciones)
         {
-            var (v_huboTest, v_original, v_nuevo) = p_operaciones.Extrae<object>(p_miembro); //Al estar origen y destino en el mismo array no hace falta el From.
+            var (v_huboReplace, v_original, v_nuevo) = p_operaciones.Extrae<object>(p_miembro); //Al estar origen y destino en el mismo array no hace falta el From.
 #pragma warning disable format
                     yield return ( p_miembro, 
                                    p_miembro.Substring(p_miembroBuscado.Length + 1),
-                                   v_huboTest, 
+                                   v_huboReplace, 
                                    v_original, 
                                    v_nuevo 
                                  );

@@ -150,12 +150,12 @@ namespace Dalrazo.Jsons.Modelos
             else
                 throw new ArgumentException($"{p_segmento} no es un segmento válido", nameof(p_segmento));
         }
-        private static (Func<object, object>, object) DameActualizadorParaElementoDeArray(object p_objeto, int v_indice, Func<object, object> p_enlace, object[] v_array)
+        private static (Func<object, object>, object) DameActualizadorParaElementoDeArray(object p_objeto, int p_indice, Func<object, object> p_enlace, object[] p_array)
         {
             var v_tipo = p_objeto.GetType();
-            var v_noActualizado = v_array[v_indice];
+            var v_noActualizado = p_array[p_indice];
             return (
-                p_valor => p_enlace(ClonaYActualiza(v_array, v_tipo, v_indice, p_valor)),
+                p_valor => p_enlace(ClonaYActualiza(p_array, v_tipo, p_indice, p_valor)),
                 v_noActualizado
             );
         }
@@ -186,20 +186,20 @@ namespace Dalrazo.Jsons.Modelos
             else
                 throw new ArgumentException($"{p_segmento} no es un segmento válido", nameof(p_segmento));
         }
-        private static (Func<object, object>, object) DameActualizadorParaElementoDeArrayQueInserteValor(object p_objeto, int p_indice, Func<object, object> p_enlace, object[] v_array)
+        private static (Func<object, object>, object) DameActualizadorParaElementoDeArrayQueInserteValor(object p_objeto, int p_indice, Func<object, object> p_enlace, object[] p_array)
         {
             var v_tipo = p_objeto.GetType();
-            if (p_indice < v_array.Length)
+            if (p_indice < p_array.Length)
             {
-                var v_noActualizado = v_array[p_indice];
+                var v_noActualizado = p_array[p_indice];
                 return (
-                    p_valor => p_enlace(ClonaEInserta(v_array, v_tipo, p_indice, p_valor)),
+                    p_valor => p_enlace(ClonaEInserta(p_array, v_tipo, p_indice, p_valor)),
                     v_noActualizado
                 );
             }
             else
                 return (
-                p_valor => p_enlace(ClonaEInserta(v_array, v_tipo, p_indice, p_valor)),
+                p_valor => p_enlace(ClonaEInserta(p_array, v_tipo, p_indice, p_valor)),
                 null
             );
         }

@@ -47,18 +47,18 @@ namespace Dalrazo.Jsons.Modelos
 
             var v_datos = p_rutaRelativa.AsSpan();
 
-            var v_longitudComocero = 0;
+            var v_longitudDelNumero = 0;
             var v_numero = 0;
-            while (v_longitudComocero < v_datos.Length && Char.IsDigit(v_datos[v_longitudComocero]))
+            while (v_longitudDelNumero < v_datos.Length && Char.IsDigit(v_datos[v_longitudDelNumero]))
             {
-                v_numero = (v_numero * 10) + (v_datos[v_longitudComocero] - '0');
-                v_longitudComocero++;
+                v_numero = (v_numero * 10) + (v_datos[v_longitudDelNumero] - '0');
+                v_longitudDelNumero++;
             }
-            if (v_longitudComocero == 0)
+            if (v_longitudDelNumero == 0)
                 throw new ArgumentException("Una ruta relativa debe empezar por un número entero positivo");
-            if (v_longitudComocero == v_datos.Length)
+            if (v_longitudDelNumero == v_datos.Length)
                 return new RutaJsonRelativa(v_numero, RutaJson.Vacia);
-            var v_ruta = new RutaJson(v_datos[v_longitudComocero..].ToString());
+            var v_ruta = new RutaJson(v_datos[v_longitudDelNumero..].ToString());
             return new RutaJsonRelativa(v_numero, v_ruta);
         }
 

@@ -74,13 +74,13 @@ namespace Dalrazo.Jsons.Conversores {
         }
         dynamic LeeArray(ref Utf8JsonReader p_lector, string p_ruta) {
             List<dynamic> miLista = new List<dynamic>();
-            int id = 0;
+            int indice = 0;
             SiguienteToken(ref p_lector);
 
             while (p_lector.TokenType != JsonTokenType.EndArray) {
-                dynamic valor = LeeValor(ref p_lector,string.Format("{0}[{1}]",p_ruta,id));
+                dynamic valor = LeeValor(ref p_lector,string.Format("{0}[{1}]",p_ruta,indice));
                 miLista.Add(valor);
-                ++id;
+                ++indice;
                 SiguienteToken(ref p_lector);
             }
             return miLista.ToArray();

@@ -46,11 +46,11 @@ namespace Dalrazo.Jsons.Conversores
         private static Func<JsonElement, object> ObtenerValorSimple<TValor>(Dictionary<Type, Func<JsonElement, object>> p_obtenerValor)
         {
             Type v_tipo = typeof(TValor);
-            foreach (KeyValuePair<Type, Func<JsonElement, object>> v_obtenerValorNumerico in p_obtenerValor)
+            foreach (KeyValuePair<Type, Func<JsonElement, object>> v_obtenerValor in p_obtenerValor)
             {
-                if (v_tipo.IsAssignableTo(v_obtenerValorNumerico.Key))
+                if (v_tipo.IsAssignableTo(v_obtenerValor.Key))
                 {
-                    return (e) => (TValor)v_obtenerValorNumerico.Value(e);
+                    return (e) => (TValor)v_obtenerValor.Value(e);
                 }
             }
 
