@@ -14,7 +14,7 @@ namespace Dalrazo.Jsons.Modelos
         public RutaJson(string p_ruta)
         {
             if (!string.IsNullOrEmpty(p_ruta) && !p_ruta.StartsWith('/'))
-                throw new ArgumentNullException($"{nameof(p_ruta)}", "Una ruta debe ser vacía o empezar por /");
+                throw new ArgumentNullException(nameof(p_ruta), "Una ruta debe ser vacía o empezar por /");
             ruta = p_ruta;
             if (p_ruta.StartsWith('/'))
             {
@@ -95,8 +95,7 @@ namespace Dalrazo.Jsons.Modelos
                     var (v_enlace, v_padreBase) = a;
                     return p_dameActualizador(v_padreBase, p_segmento, v_enlace);
                 });
-                var v_resultado = v_conActualizacionesAnidadas.Item1(p_nuevoValor);
-                return v_resultado;
+                return v_conActualizacionesAnidadas.Item1(p_nuevoValor);
             }
             else
                 return p_nuevoValor;

@@ -11,8 +11,7 @@ namespace Dalrazo.Jsons.Conversores {
     public class ConversorDynamic : JsonConverter<dynamic> {
         public override dynamic Read(ref Utf8JsonReader p_lector, Type p_tipoDestino, JsonSerializerOptions p_opciones) {
             SaltaComentarios(ref p_lector);
-            dynamic valor = LeeValor(ref p_lector,"");
-            return valor;
+            return LeeValor(ref p_lector,"");
         }
         bool SiguienteToken(ref Utf8JsonReader p_lector) {
             if (!p_lector.Read())   		return false;
@@ -36,23 +35,17 @@ namespace Dalrazo.Jsons.Conversores {
                         return valorEnt;
                     else if (p_lector.TryGetInt64(out long valorLarg))
                         return valorLarg;
-                    else {
-                        var valorRaz = p_lector.GetDouble();
-                        return valorRaz;
-                    }
+                    else
+                        return p_lector.GetDouble();
                 case JsonTokenType.String:
                     if (p_lector.TryGetDateTime(out DateTime valorTiempo))
                         return valorTiempo;
-                    else {
-                        var valorTexto = p_lector.GetString();
-                        return valorTexto;
-                    }
+                    else
+                        return p_lector.GetString();
                 case JsonTokenType.StartObject:
-                    var valor = LeeObjeto(ref p_lector, p_ruta);
-                    return valor;
+                    return LeeObjeto(ref p_lector, p_ruta);
                 case JsonTokenType.StartArray:
-                    valor = LeeArray(ref p_lector, p_ruta);
-                    return valor;
+                    return LeeArray(ref p_lector, p_ruta);
                 default:
                     throw new NotSupportedException();
             }
@@ -159,7 +152,7 @@ namespace Dalrazo.Jsons.Conversores {
                 return;
             } else if (p_valor is ExpandoObject expando) {
                 p_escritor.WriteStartObject();
-                foreach(var exMiembro in (IEnumerable<KeyValuePair<string,dynamic>>)expando) {
+                foreach(var exMiembro in expando) {
                     p_escritor.WritePropertyName(exMiembro.Key);
                     Write(p_escritor,exMiembro.Value,p_opciones);
                 }

@@ -28,13 +28,11 @@ namespace Dalrazo.Jsons.Conversores
                     {
                         if (e.ValueKind == JsonValueKind.String)
                         {
-                            string v_valor = e.GetString();
-                            return (TEnum)(object)Enumeradores.MapeaEnum(v_valor, v_tipo);
+                            return (TEnum)Enumeradores.MapeaEnum(e.GetString(), v_tipo);
                         }
                         else if (e.ValueKind == JsonValueKind.Number)
                         {
-                            object v_valorEnum = v_obtenerValorNumerico.Value(e);
-                            return (TEnum)v_valorEnum;
+                            return (TEnum)v_obtenerValorNumerico.Value(e);
                         }
                         throw new NotImplementedException();
                     };

@@ -8,7 +8,7 @@ namespace Dalrazo.Jsons.Conversores
 
     public class ConversorSecreto : JsonConverter<Secreto>
     {
-        public override Secreto Read(ref Utf8JsonReader p_lector, Type p_tipoDestino, System.Text.Json.JsonSerializerOptions p_opciones)
+        public override Secreto Read(ref Utf8JsonReader p_lector, Type p_tipoDestino, JsonSerializerOptions p_opciones)
         {            
             SaltaComentarios(ref p_lector);
             string v_secreto = p_lector.GetString();
